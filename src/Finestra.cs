@@ -29,7 +29,7 @@ namespace NCCSetup
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
             Panel ban = new Panel { Dock = DockStyle.Top, Height = 74, BackColor = Color.FromArgb(17, 26, 51) };
             ban.Controls.Add(new Label { Text = "Gestione Servizi NCC", ForeColor = Color.White, Font = new Font("Segoe UI", 16f, FontStyle.Bold), AutoSize = true, Location = new Point(20, 10) });
-            ban.Controls.Add(new Label { Text = "Versione 1.0.45  ·  Zenrelin di Rossi Luca & C. Sas", ForeColor = Color.FromArgb(200, 208, 225), AutoSize = true, Location = new Point(22, 46) });
+            ban.Controls.Add(new Label { Text = "Versione 1.0.45  ·  Zenrelin di Rossi Luca && C. Sas", ForeColor = Color.FromArgb(200, 208, 225), AutoSize = true, Location = new Point(22, 46) });
             Controls.Add(ban);
             int y = 90;
             Controls.Add(new Label { Text = "Cartella del programma", Location = new Point(20, y), AutoSize = true, Font = new Font(Font, FontStyle.Bold) });
