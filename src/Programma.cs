@@ -330,7 +330,7 @@ namespace NCCSetup
                 p.BeginOutputReadLine(); p.BeginErrorReadLine();
                 // After the timeout the process is killed and the marker line appended. The second
                 // WaitForExit waits for the asynchronous readers to flush the last lines.
-                if (!p.WaitForExit(ms)) { try { p.Kill(); } catch { } sb.AppendLine("(tempo scaduto)"); }
+                if (!p.WaitForExit(ms)) { try { p.Kill(); } catch { } lock (sb) sb.AppendLine("(tempo scaduto)"); }
                 p.WaitForExit();
                 lock (sb) return sb.ToString();
             }
