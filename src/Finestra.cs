@@ -19,7 +19,7 @@ namespace NCCSetup
 
         public Finestra()
         {
-            Text = "Installazione Gestione Servizi NCC 1.0.45";
+            Text = Programma.TITOLO + " " + Programma.VERSIONE;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
@@ -28,8 +28,8 @@ namespace NCCSetup
             BackColor = Color.White;
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
             Panel ban = new Panel { Dock = DockStyle.Top, Height = 74, BackColor = Color.FromArgb(17, 26, 51) };
-            ban.Controls.Add(new Label { Text = "Gestione Servizi NCC", ForeColor = Color.White, Font = new Font("Segoe UI", 16f, FontStyle.Bold), AutoSize = true, Location = new Point(20, 10) });
-            ban.Controls.Add(new Label { Text = "Versione 1.0.45  ·  Zenrelin di Rossi Luca && C. Sas", ForeColor = Color.FromArgb(200, 208, 225), AutoSize = true, Location = new Point(22, 46) });
+            ban.Controls.Add(new Label { Text = Programma.NOME, ForeColor = Color.White, Font = new Font("Segoe UI", 16f, FontStyle.Bold), AutoSize = true, Location = new Point(20, 10) });
+            ban.Controls.Add(new Label { Text = "Versione " + Programma.VERSIONE + "  ·  Zenrelin di Rossi Luca && C. Sas", ForeColor = Color.FromArgb(200, 208, 225), AutoSize = true, Location = new Point(22, 46) });
             Controls.Add(ban);
             int y = 90;
             Controls.Add(new Label { Text = "Cartella del programma", Location = new Point(20, y), AutoSize = true, Font = new Font(Font, FontStyle.Bold) });
@@ -87,7 +87,7 @@ namespace NCCSetup
                 // the field is still disabled.
                 if (dbIni != null) txtDb.Text = dbIni;
                 txtDb.Enabled = false;
-                lblStato.Text = "Programma già installato" + (ver.Length > 0 ? " (versione " + ver + ")" : "") + ": verrà aggiornato alla 1.0.45. Database, configurazione, licenza e dispositivi restano invariati.";
+                lblStato.Text = "Programma già installato" + (ver.Length > 0 ? " (versione " + ver + ")" : "") + ": verrà aggiornato alla " + Programma.VERSIONE + ". Database, configurazione, licenza e dispositivi restano invariati.";
                 btnInstalla.Text = "Aggiorna";
             }
             else
