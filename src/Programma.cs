@@ -371,7 +371,7 @@ namespace NCCSetup
                     // config.ini non si aggiorna MAI: tiene la licenza e le impostazioni dell'azienda.
                     // Nella copia di sicurezza vanno solo i vecchi programmi: i file di proprietà dell'utente
                     // restano al loro posto (non si toccano nemmeno in installazione).
-                    if (perBackup && (Programma.Protetti.Any(p => p.Equals(nome, StringComparison.OrdinalIgnoreCase)) ||
+                    if (perBackup && (protetto ||
                         !Regex.IsMatch(nome, @"\.(exe|json|bat|ps1|vbs)$", RegexOptions.IgnoreCase))) continue;
                     if (perBackup && nome.Equals("Disinstalla.exe", StringComparison.OrdinalIgnoreCase)) continue;
                     // config.ini is skipped even when missing from the destination; Esegui writes
